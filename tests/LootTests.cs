@@ -92,6 +92,9 @@ public sealed class LootTests : World
         Host.Rpc(box, "UpdateValueRPC", 500f);
         prop.DestroyPhysGrabObject();
         Assert.Equal("500 0 0", Totals());
+        // The transfer ended at 500, so a later rise is the box's own.
+        Host.Rpc(box, "UpdateValueRPC", 700f);
+        Assert.Equal("700 0 0", Totals());
     }
 
     [Fact]
