@@ -3,11 +3,9 @@ namespace BepInEx.Logging;
 
 public sealed class ManualLogSource(string sourceName)
 {
-    public string SourceName { get; } = sourceName;
-
     public void LogInfo(object data) => Log("Info", data);
     public void LogWarning(object data) => Log("Warning", data);
     public void LogError(object data) => Log("Error", data);
 
-    void Log(string level, object data) => Console.WriteLine($"[{level,-7}:{SourceName}] {data}");
+    void Log(string level, object data) => Console.WriteLine($"[{level,-7}:{sourceName}] {data}");
 }

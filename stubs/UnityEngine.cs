@@ -31,7 +31,6 @@ public enum HideFlags { HideAndDontSave = 61 }
 public sealed class GameObject : Object
 {
     readonly List<Component> components = new();
-    public string name;
     public int layer;
     public HideFlags hideFlags;
     public bool activeSelf { get; private set; } = true;
@@ -40,7 +39,6 @@ public sealed class GameObject : Object
 
     public GameObject(string name, params Type[] components)
     {
-        this.name = name;
         transform = (Transform)AddComponent(components.Contains(typeof(RectTransform)) ? typeof(RectTransform) : typeof(Transform));
         foreach (var type in components.Where(type => type != typeof(RectTransform)))
             AddComponent(type);
