@@ -66,12 +66,8 @@ public static class Host
         overlay.GetComponent<PostProcessLayer>().settings[typeof(LensDistortion)] = lens;
     }
 
-    public static LevelGenerator Generate()
-    {
-        var level = new GameObject("Level", typeof(LevelGenerator)).GetComponent<LevelGenerator>();
-        level.Generated = true;
-        return level;
-    }
+    public static void Generate() =>
+        new GameObject("Level", typeof(LevelGenerator)).GetComponent<LevelGenerator>().Generated = true;
 
     // A valuable as the game spawns it: priced from its roll and listed by the director.
     public static ValuableObject Valuable(float value)
