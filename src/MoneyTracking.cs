@@ -504,11 +504,10 @@ internal sealed class MoneyHud : IDisposable
             postProcessing = CameraOverlay.instance.GetComponent<PostProcessLayer>();
         }
         LensDistortion distortion = null;
-        var layer = postProcessing;
-        if (hudCamera && !hudCamera.stereoEnabled && layer && layer.isActiveAndEnabled
-            && layer.haveBundlesBeenInited) {
+        if (hudCamera && !hudCamera.stereoEnabled && postProcessing && postProcessing.isActiveAndEnabled
+            && postProcessing.haveBundlesBeenInited) {
             // Only a missing settings entry is caught.
-            try { distortion = layer.GetSettings<LensDistortion>(); }
+            try { distortion = postProcessing.GetSettings<LensDistortion>(); }
             catch (System.Collections.Generic.KeyNotFoundException) {
                 lensUnavailable = true;
                 logger.LogWarning("HUD lens distortion settings are unavailable. Using the native HUD effects.");
