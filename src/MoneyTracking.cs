@@ -508,7 +508,7 @@ internal sealed class MoneyHud : IDisposable
             && postProcessing.haveBundlesBeenInited) {
             // Only a missing settings entry is caught.
             try { distortion = postProcessing.GetSettings<LensDistortion>(); }
-            catch (System.Collections.Generic.KeyNotFoundException) {
+            catch (KeyNotFoundException) {
                 lensUnavailable = true;
                 logger.LogWarning("HUD lens distortion settings are unavailable. Using the native HUD effects.");
             }
